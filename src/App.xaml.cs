@@ -130,7 +130,7 @@ public partial class App : System.Windows.Application
         tray.TrayLeftMouseUp += (_, _) =>
         {
             if (coordinator.IsRecording) _ = coordinator.FinishAsync();
-            else if (coordinator.Phase == RecordingState.Idle) flyout.Toggle();
+            else if (coordinator.Phase == RecordingPhase.Idle) flyout.Toggle();
         };
         // The icon is built in code rather than inside a window, so it has to be created
         // explicitly or it never appears.

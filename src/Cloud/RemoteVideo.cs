@@ -22,7 +22,7 @@ public sealed class RemoteVideo
     /// <summary>
     /// This is the size of each upload part in bytes, as given by the server.
     /// </summary>
-    public int ChunkSize { get; init; }
+    public int ChunkSize { get; set; }
 
     /// <summary>
     /// Any status other than exactly "ready" counts as not ready.

@@ -64,7 +64,7 @@ public partial class ControlBarWindow
     PaletteList.Visibility = coordinator.Drawing.IsDrawing ? Visibility.Visible : Visibility.Collapsed;
     DrawButton.Foreground = (Brush)(coordinator.Drawing.IsDrawing
       ? FindResource("Brand") : FindResource("TextMuted"));
-    CameraButton.Visibility = coordinator.Mode == CaptureMode.Fullscreen
+    CameraButton.Visibility = coordinator.Mode == RecordingMode.ScreenAndCamera
       ? Visibility.Visible : Visibility.Collapsed;
     CameraButton.Content = coordinator.CameraHidden ? "\uE8AA" : "\uE714"; // Eye-off / Video
     CameraButton.ToolTip = coordinator.CameraHidden ? "Show camera" : "Hide camera";
