@@ -36,6 +36,27 @@ public sealed class DrawingOverlayWindow : System.Windows.Window
   private Polyline? current;
   private bool drawing;
 
+  /// <summary>
+  /// Not excluded from capture, unlike the other overlays: the drawings are meant to be recorded.
+  /// </summary>
+  public DrawingOverlayWindow()
+  {
+    WindowStyle = WindowStyle.None;
+    AllowsTransparency = true;
+    Background = Brushes.Transparent;
+    ResizeMode = ResizeMode.NoResize;
+    ShowInTaskbar = false;
+    Topmost = true;
+    canvas = new Canvas { Background = Brushes.Transparent };
+    canvas.MouseLeftButtonDown += OnPenDown;
+    canvas.MouseMove += OnPenMove;
+    canvas.MouseLeftButtonUp += OnPenUp;
+    Content = canvas;
+    fade = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
+    fade.Tick += OnFadeTick;
+    SourceInitialized += OnHandleReady;
+  }
+
   public bool IsDrawing
   {
     get => drawing;
