@@ -234,7 +234,7 @@ public sealed class CloudApi
             // Validation-style bodies are tried first, taking the first message of the first field
             // in "errors". The top-level "message" is tried next, then a generic text with the
             // numeric status. Bodies of an unexpected shape throw InvalidOperationException, which
-            // is not caught here.
+            // falls through to that generic text too.
             var errors = JsonNode.Parse(body)?["errors"]?.AsObject().FirstOrDefault().Value;
             if (errors?.AsArray().FirstOrDefault()?.GetValue<string>() is { } detail)
             {
@@ -246,7 +246,7 @@ public sealed class CloudApi
                 return message;
             }
         }
-        catch (JsonException)
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
         { }
 
         return $"The server returned an error ({(int)status}).";

@@ -204,6 +204,15 @@ public partial class CloudUploader : ObservableObject
         return total;
     }
 
+    /// <summary>Sends one part of the file; the server keeps it under its index until complete.</summary>
+    static async Task SendChunkAsync(CloudApi api, string id, int index, ReadOnlyMemory<byte> bytes)
+    {
+        var request = api.Request(HttpMethod.Put, $"api/videos/{id}/chunks/{index}");
+        request.Content = new ReadOnlyMemoryContent(bytes);
+        request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
+        await api.SendAsync(request);
+    }
+
     private void SetProgress(string key, double? value)
     {
         // A new dictionary is assigned instead of editing the current one, because the generated
