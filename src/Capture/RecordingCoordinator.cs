@@ -113,7 +113,7 @@ public sealed partial class RecordingCoordinator : ObservableObject
             if (!await CountdownAsync()) return;
             // The window to record is the one the user clicked during the countdown.
             var handle = Mode == RecordingMode.CameraOnly ? new WindowInteropHelper(bubble).Handle
-                : Mode.UsesScreen() && Settings.Area == CaptureArea.Window ? Native.ForegroundWindow()
+                : Settings.Area == CaptureArea.Window ? Native.ForegroundWindow()
                 : 0;
             plan = new CapturePlan(screen.DeviceName, screen.Bounds, area, handle);
             Record();
