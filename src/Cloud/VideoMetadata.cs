@@ -58,6 +58,8 @@ public sealed record VideoMetadata(
                 // The flush must finish before outStream is copied, since the JPEG is written only
                 // on flush.
                 await encoder.FlushAsync();
+                // The flush leaves the position at the end; read from the start or nothing is copied.
+                outStream.Seek(0);
 
                 using var memStream = new MemoryStream();
                 await outStream.AsStreamForRead().CopyToAsync(memStream);
