@@ -50,6 +50,8 @@ public sealed class CameraPreview
         await gate.WaitAsync();
         try
         {
+            MediaCapture? mediaCapture = null;
+            MediaFrameReader? frameReader = null;
             try
             {
                 // Asking again for the camera already running is a no-op; any other id replaces
@@ -57,7 +59,7 @@ public sealed class CameraPreview
                 if (reader is not null && deviceId == cameraId) return;
                 await StopCoreAsync();
 
-                var mediaCapture = new MediaCapture();
+                mediaCapture = new MediaCapture();
                 var settings = new MediaCaptureInitializationSettings
                 {
                     StreamingCaptureMode = StreamingCaptureMode.Video,
@@ -83,7 +85,7 @@ public sealed class CameraPreview
                 if (format is not null) await source.SetFormatAsync(format);
 
                 // Frames are read as Bgra8 so they can be copied straight into the preview bitmap.
-                var frameReader = await mediaCapture.CreateFrameReaderAsync(source, MediaEncodingSubtypes.Bgra8);
+                frameReader = await mediaCapture.CreateFrameReaderAsync(source, MediaEncodingSubtypes.Bgra8);
                 frameReader.AcquisitionMode = MediaFrameReaderAcquisitionMode.Realtime;
                 frameReader.FrameArrived += OnFrameArrived;
                 await frameReader.StartAsync();
@@ -98,6 +100,16 @@ public sealed class CameraPreview
             {
                 throw new InvalidOperationException(
                     "Camera access is blocked. Turn on camera access for desktop apps in Windows Settings › Privacy & security › Camera.");
+            }
+            finally
+            {
+                // A failure part-way leaves the new capture and reader unowned: release them, or the
+                // camera stays held in exclusive control.
+                if (capture != mediaCapture)
+                {
+                    frameReader?.Dispose();
+                    mediaCapture?.Dispose();
+                }
             }
         }
         finally
