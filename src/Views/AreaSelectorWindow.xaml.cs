@@ -27,6 +27,8 @@ public partial class AreaSelectorWindow : Window
         InitializeComponent();
         SourceInitialized += (_, _) => Native.ExcludeFromCapture(this);
         KeyDown += (_, e) => { if (e.Key == Key.Escape) Finish(null); };
+        // Closed some other way (Alt+F4), the selection counts as cancelled, so the caller never waits forever.
+        Closed += (_, _) => result.TrySetResult(null);
         // Until Measure runs, DesiredSize is zero, so the hint is measured before centring.
         // Activate and Focus let Escape reach KeyDown.
         Loaded += (_, _) =>
@@ -107,8 +109,9 @@ public partial class AreaSelectorWindow : Window
 
     private void Finish(RecapRect? rect)
     {
-        Close();
-        // TrySetResult tolerates a second Finish, which SetResult would reject.
+        // Set before Close, whose Closed handler would otherwise answer null first. TrySetResult
+        // tolerates a second Finish and that handler, which SetResult would reject.
         result.TrySetResult(rect);
+        Close();
     }
 }
