@@ -228,9 +228,10 @@ public partial class LibraryWindow : Window
         else
         {
             // The rename failed, so the box goes back to the stored title and the player reloads
-            // the original file it released above.
+            // the original file it released above, stopped, so the button offers play.
             TitleBox.Text = selected.Title;
             Player.Source = new Uri(oldPath);
+            PlayButton.Content = "\uE768";
         }
     }
 
@@ -279,7 +280,9 @@ public partial class LibraryWindow : Window
         Seek.Value = Player.Position.TotalSeconds;
         seeking = false;
         var duration = Player.NaturalDuration.HasTimeSpan ? Player.NaturalDuration.TimeSpan : TimeSpan.Zero;
-        TimeText.Text = $@"{Player.Position:m\:ss} / {duration:m\:ss}";
+        // Hours show from the first hour on, as on the control bar; m:ss alone would drop them.
+        static string Clock(TimeSpan t) => t.ToString(t.TotalHours >= 1 ? @"h\:mm\:ss" : @"m\:ss");
+        TimeText.Text = $"{Clock(Player.Position)} / {Clock(duration)}";
     }
 
     private void OnClosing(object? sender, CancelEventArgs e)
