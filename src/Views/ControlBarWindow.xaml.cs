@@ -82,7 +82,7 @@ public partial class ControlBarWindow
   /// <summary>
   /// The hour field appears only from one hour on: 75 s shows "1:15", and 3725 s shows "1:02:05".
   /// </summary>
-  private static string FormatTime(TimeSpan t) =>
+  internal static string FormatTime(TimeSpan t) =>
     t.TotalHours >= 1 ? t.ToString("h\\:mm\\:ss") : t.ToString("m\\:ss");
 
   private void OnDrag(object sender, MouseButtonEventArgs e)

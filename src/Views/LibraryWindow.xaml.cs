@@ -280,9 +280,8 @@ public partial class LibraryWindow : Window
         Seek.Value = Player.Position.TotalSeconds;
         seeking = false;
         var duration = Player.NaturalDuration.HasTimeSpan ? Player.NaturalDuration.TimeSpan : TimeSpan.Zero;
-        // Hours show from the first hour on, as on the control bar; m:ss alone would drop them.
-        static string Clock(TimeSpan t) => t.ToString(t.TotalHours >= 1 ? @"h\:mm\:ss" : @"m\:ss");
-        TimeText.Text = $"{Clock(Player.Position)} / {Clock(duration)}";
+        // The control bar's format, so hours show from the first hour on; m:ss alone would drop them.
+        TimeText.Text = $"{ControlBarWindow.FormatTime(Player.Position)} / {ControlBarWindow.FormatTime(duration)}";
     }
 
     private void OnClosing(object? sender, CancelEventArgs e)
