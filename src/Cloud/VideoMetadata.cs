@@ -1,10 +1,15 @@
+using Windows.Graphics.Imaging;
+using Windows.Media.Editing;
+using Windows.Storage;
+using Windows.Storage.Streams;
+
 namespace Recap.Cloud;
 
 /// <summary>
-/// Snapshot metadata video: durasi (detik), dimensi, dan thumbnail JPEG (nullable).
-/// Dibaca via WinRT Windows.Storage.FileProperties.VideoProperties.
-/// Thumbnail diekstrak dari frame video menggunakan Windows.Media.Editing.MediaComposition.
-/// Semua error di-swallow — caller tidak perlu try/catch.
+/// A snapshot of a video's metadata: duration (seconds), size, and a JPEG thumbnail (each nullable).
+/// Read through WinRT's Windows.Storage.FileProperties.VideoProperties.
+/// The thumbnail is a frame of the video, taken with Windows.Media.Editing.MediaComposition.
+/// Every error is swallowed, so callers need no try/catch.
 /// </summary>
 public sealed record VideoMetadata(
     double? Duration,
@@ -14,18 +19,16 @@ public sealed record VideoMetadata(
 )
 {
     /// <summary>
-    /// Hitung metadata video: durasi, dimensi, dan thumbnail JPEG.
-    /// Jika gagal, kembalikan record dengan semua field null.
+    /// Reads the video's duration, size and JPEG thumbnail.
+    /// On failure, returns a record with every field null.
     /// </summary>
     public static async Task<VideoMetadata> ReadAsync(string path)
     {
         try
         {
-            var file = await global::Windows.Storage.StorageFile.GetFileFromPathAsync(path);
+            var file = await StorageFile.GetFileFromPathAsync(path);
             var props = await file.Properties.GetVideoPropertiesAsync();
             var dur = props.Duration;
-            var w = (int)props.Width;
-            var h = (int)props.Height;
 
             byte[]? thumbnailBytes = null;
             // A separate try keeps the duration and size already read when only the preview fails;
@@ -33,27 +36,26 @@ public sealed record VideoMetadata(
             try
             {
                 // The composition needs the clip added before it can render a frame.
-                var clip = await global::Windows.Media.Editing.MediaClip.CreateFromFileAsync(file);
-                var composition = new global::Windows.Media.Editing.MediaComposition();
+                var clip = await MediaClip.CreateFromFileAsync(file);
+                var composition = new MediaComposition();
                 composition.Clips.Add(clip);
 
-                // Ambil frame di ~1 detik atau tengah video jika lebih pendek.
+                // The frame at about 1 second, or the middle of a shorter video.
                 var thumbTime = TimeSpan.FromSeconds(Math.Min(1.0, dur.TotalSeconds / 2.0));
 
                 // GetThumbnailAsync(thumbnailTime, outputWidth, outputHeight, precision)
                 using var imageStream = await composition.GetThumbnailAsync(
                     thumbTime,
                     0, 0,
-                    global::Windows.Media.Editing.VideoFramePrecision.NearestFrame);
+                    VideoFramePrecision.NearestFrame);
 
-                // Decode ImageStream menjadi SoftwareBitmap.
-                var decoder = await global::Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(imageStream);
+                // Decode the ImageStream into a SoftwareBitmap.
+                var decoder = await BitmapDecoder.CreateAsync(imageStream);
                 using var softwareBitmap = await decoder.GetSoftwareBitmapAsync();
 
-                // Encode ke JPEG.
-                using var outStream = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
-                var encoder = await global::Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(
-                    global::Windows.Graphics.Imaging.BitmapEncoder.JpegEncoderId, outStream);
+                // Encode as JPEG.
+                using var outStream = new InMemoryRandomAccessStream();
+                var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, outStream);
                 encoder.SetSoftwareBitmap(softwareBitmap);
                 // The flush must finish before outStream is copied, since the JPEG is written only
                 // on flush.
@@ -67,18 +69,18 @@ public sealed record VideoMetadata(
             }
             catch
             {
-                // Thumbnail gagal → lanjut, hanya durasi/dimensi yang dikirim.
+                // No thumbnail: go on, with only the duration and size.
             }
 
             // Duration, Width and Height are null only on the outer failure path. Here they are
             // always set, even when there is no thumbnail. A 0.6 s clip takes its frame at 0.3 s,
             // and a 10 s clip at 1 s.
-            return new VideoMetadata(dur.TotalSeconds, w, h, thumbnailBytes);
+            return new VideoMetadata(dur.TotalSeconds, (int)props.Width, (int)props.Height, thumbnailBytes);
         }
         catch
         {
-            // File corrupt / codec tidak dikenal → semua field null.
-            return new VideoMetadata(default, default, default, default);
+            // A corrupt file or an unknown codec: every field null.
+            return new VideoMetadata(null, null, null, null);
         }
     }
 }
