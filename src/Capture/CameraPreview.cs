@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices.WindowsRuntime;
-using System.Threading;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Windows.Graphics.Imaging;
@@ -8,7 +7,6 @@ using Windows.Media.Capture.Frames;
 using Windows.Media.MediaProperties;
 using Application = System.Windows.Application;
 using ImageSource = System.Windows.Media.ImageSource;
-using PixelFormat = System.Windows.Media.PixelFormat;
 using PixelFormats = System.Windows.Media.PixelFormats;
 
 namespace Recap.Capture;
@@ -20,7 +18,7 @@ namespace Recap.Capture;
 /// to an ordinary Image, which composites normally.
 public sealed class CameraPreview
 {
-    private readonly System.Windows.Threading.Dispatcher dispatcher = System.Windows.Application.Current.Dispatcher;
+    private readonly Dispatcher dispatcher = Application.Current.Dispatcher;
     /// <summary>
     /// Serialises Start and Stop so two overlapping calls never build or tear down a capture at the
     /// same time.
@@ -92,9 +90,9 @@ public sealed class CameraPreview
 
                 // Fields are set only after the reader has started, so a failure part-way leaves
                 // IsRunning false.
-                this.capture = mediaCapture;
-                this.reader = frameReader;
-                this.deviceId = cameraId;
+                capture = mediaCapture;
+                reader = frameReader;
+                deviceId = cameraId;
             }
             catch (UnauthorizedAccessException)
             {
