@@ -1,4 +1,3 @@
-using System.Windows;
 using Recap.Core;
 
 namespace Recap;

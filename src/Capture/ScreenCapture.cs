@@ -1,5 +1,4 @@
 using System.Drawing;
-using Recap.Core;
 using ScreenRecorderLib;
 
 namespace Recap.Capture;

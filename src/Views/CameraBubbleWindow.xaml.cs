@@ -30,7 +30,7 @@ public partial class CameraBubbleWindow : Window
         MouseLeave += (_, _) => Controls.Visibility = Visibility.Collapsed;
     }
 
-    public void SetSource(System.Windows.Media.ImageSource? source)
+    public void SetSource(ImageSource? source)
     {
         CameraBrush.ImageSource = source;
         Placeholder.Visibility = source is null ? Visibility.Visible : Visibility.Collapsed;
