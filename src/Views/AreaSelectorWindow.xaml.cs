@@ -1,12 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 using System.Windows.Shapes;
 using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;
-using RecapRect = System.Drawing.Rectangle;
-using RecapSize = System.Drawing.Size;
+using WfRect = System.Drawing.Rectangle;
 using WfScreen = System.Windows.Forms.Screen;
 using Recap.Core;
 
@@ -20,7 +18,7 @@ public partial class AreaSelectorWindow : Window
 {
     private WpfPoint? start;
     private WpfRect selection;
-    private readonly TaskCompletionSource<RecapRect?> result = new();
+    private readonly TaskCompletionSource<WfRect?> result = new();
 
     private AreaSelectorWindow()
     {
@@ -42,7 +40,7 @@ public partial class AreaSelectorWindow : Window
         };
     }
 
-    public static Task<RecapRect?> SelectAsync(WfScreen screen)
+    public static Task<WfRect?> SelectAsync(WfScreen screen)
     {
         var window = new AreaSelectorWindow();
         window.Show();
@@ -103,11 +101,11 @@ public partial class AreaSelectorWindow : Window
         var scale = Screens.Scale(this);
         // The result is relative to the chosen screen's top-left, with fractions truncated. For
         // example, X = 100.6 DIPs at 1.25 gives 125 pixels.
-        Finish(new RecapRect((int)(selection.X * scale), (int)(selection.Y * scale),
-                             (int)(selection.Width * scale), (int)(selection.Height * scale)));
+        Finish(new WfRect((int)(selection.X * scale), (int)(selection.Y * scale),
+                          (int)(selection.Width * scale), (int)(selection.Height * scale)));
     }
 
-    private void Finish(RecapRect? rect)
+    private void Finish(WfRect? rect)
     {
         // Set before Close, whose Closed handler would otherwise answer null first. TrySetResult
         // tolerates a second Finish and that handler, which SetResult would reject.
