@@ -17,10 +17,10 @@ public sealed class DrawingOverlayWindow : System.Windows.Window
 
   private readonly Canvas canvas;
   /// <summary>
-  /// faded stays null while a stroke is drawn and holds its finish time after pen up. Only stamped
-  /// strokes fade.
+  /// finished stays null while a stroke is drawn and holds its finish time after pen up. Only
+  /// stamped strokes fade.
   /// </summary>
-  private readonly List<(Polyline line, DateTime? faded)> strokes = new();
+  private readonly List<(Polyline line, DateTime? finished)> strokes = new();
   private readonly System.Windows.Threading.DispatcherTimer fade;
 
   public static readonly Color[] Palette = new[]
@@ -68,7 +68,7 @@ public sealed class DrawingOverlayWindow : System.Windows.Window
       // Click-through follows the drawing flag, so the overlay takes mouse input only while
       // drawing.
       Native.SetClickThrough(this, !value);
-      this.Cursor = value ? Cursors.Pen : Cursors.Arrow;
+      Cursor = value ? Cursors.Pen : Cursors.Arrow;
     }
   }
 
@@ -99,7 +99,7 @@ public sealed class DrawingOverlayWindow : System.Windows.Window
     // Backwards, so RemoveAt does not shift entries still to be visited.
     for (var i = strokes.Count - 1; i >= 0; i--)
     {
-      if (strokes[i].faded is not { } t) continue;
+      if (strokes[i].finished is not { } t) continue;
       var age = (now - t).TotalSeconds;
       if (age > HoldSeconds + FadeSeconds)
       {
