@@ -42,7 +42,7 @@ public partial class ControlBarWindow
     UpdateLayout();
     var size = this.ToPixels(ActualWidth, ActualHeight);
     var area = screen.WorkingArea;
-    var margin = (int)(12 * (this.Scale()));
+    var margin = (int)(12 * this.Scale());
     // Margin is 12 times Scale(). At scale 1.5 it is 18 px, so the bar sits 18 px from the left
     // edge and 36 px above the working-area bottom.
     this.PlaceInPixels(new System.Drawing.Rectangle(
