@@ -1,8 +1,8 @@
 namespace Recap.Capture;
 
 /// <summary>
-/// Represents an audio device for input or output.
+/// A camera or microphone the recorder can use.
 /// </summary>
-/// <param name="Id">The endpoint ID of the device.</param>
+/// <param name="Id">The ID the capture opens the device by.</param>
 /// <param name="Name">The human-readable device name.</param>
 public sealed record DeviceInfo(string? Id, string Name);
