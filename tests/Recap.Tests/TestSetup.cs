@@ -25,6 +25,9 @@ internal static class TestSetup
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        // VideoMetadata's WinRT calls fail here as they should, but leave a CsWinRT module whose finalizer
+        // calls Windows' COM library; that DllNotFoundException must not kill the test host when a GC runs.
+        System.Runtime.ExceptionServices.ExceptionHandling.SetUnhandledExceptionHandler(e => e is DllNotFoundException);
     }
 
     private static readonly Lazy<Task<string>> Cloud = new(async () =>
